@@ -9,8 +9,6 @@
 using EPiServer.Forms.Core.PostSubmissionActor;
 using EPiServer.Logging.Compatibility;
 using EPiServer.MarketingAutomationIntegration.Core;
-using EPiServer.MarketingAutomationIntegration.Helpers;
-using EPiServer.Personalization;
 using EPiServer.ServiceLocation;
 using System;
 using System.Collections.Generic;

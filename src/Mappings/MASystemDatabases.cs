@@ -8,14 +8,12 @@
  * state covers the global settings, the fetched profile, a flag saying whether to query again, and
  * the computed autofill values.
  */
-using EPiServer;
 using EPiServer.Forms.Core;
 using EPiServer.Forms.Core.Internal.Autofill;
 using EPiServer.Forms.Core.Internal.ExternalSystem;
 using EPiServer.Logging;
 using EPiServer.MarketingAutomationIntegration.Core;
 using EPiServer.MarketingAutomationIntegration.Domain;
-using EPiServer.MarketingAutomationIntegration.Helpers;
 using EPiServer.ServiceLocation;
 using System;
 using System.Collections.Generic;
