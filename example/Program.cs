@@ -50,7 +50,12 @@ namespace Example
                 Console.WriteLine($"Datasource {d.Id} \"{d.Name}\": {string.Join(", ", d.Columns.Keys)}");
             }
 
-            var datasource = datasources.Single(d => d.Id == args[0]);
+            var datasource = datasources.FirstOrDefault(d => d.Id == args[0]);
+            if (datasource == null)
+            {
+                Console.Error.WriteLine($"No datasource {args[0]}");
+                return 1;
+            }
             var fields = args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
             var actor = new MASystemActor
             {
@@ -62,7 +67,7 @@ namespace Example
             actor.Run(null);
             foreach (var record in provider.Records)
             {
-                Console.WriteLine($"Stored record {record.TrackingId} in database {record.DatabaseId}, list {record.ListId}: "
+                Console.WriteLine($"Stored record {record.TrackingId} in database {record.DatabaseId}, list {record.ListId?.ToString() ?? "none"}: "
                     + string.Join(", ", record.Attributes.Select(a => $"{a.Key}={a.Value}")));
             }
 
