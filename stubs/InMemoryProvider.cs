@@ -1,7 +1,8 @@
 /*
  * A small working replacement of the remote marketing automation service: it keeps the databases,
  * contact lists and columns it is given, and the records saved through it, in memory. The current
- * visitor is the record whose tracking id was last upserted as the tracking cookie.
+ * visitor is the record whose tracking id was last upserted as the tracking cookie. As the remote
+ * service does, it answers null, not an empty sequence, when it has no databases or contact lists.
  */
 using System;
 using System.Collections.Generic;
@@ -61,12 +62,12 @@ namespace Stubs
 
         public IEnumerable<IDataList> GetDatabases()
         {
-            return _databases.ToList();
+            return _databases.Count == 0 ? null : _databases.ToList();
         }
 
         public IEnumerable<IDataList> GetLists()
         {
-            return _lists.ToList();
+            return _lists.Count == 0 ? null : _lists.ToList();
         }
 
         public IEnumerable<string> GetListColumns(int id)

@@ -69,16 +69,19 @@ namespace Tests
         }
 
         [Fact]
-        public void EmptyDatabaseListIsNotCachedAndFailingColumnLookupGivesNothing()
+        public void MissingDatabasesListsOrColumnsAreNotCachedAndFailingColumnLookupGivesNothing()
         {
             var provider = TestHost.Start(seeded: false);
             var databases = new MASystemDatabases();
             Assert.Empty(databases.Datasources);
 
             provider.AddDatabase(232, "Customers", "Company");
-            Assert.Equal("232 Customers: Company", Describe(databases.Datasources));
+            provider.AddDatabase(231, "Leads", null);
+            Assert.Equal("232 Customers: Company; 231 Leads: ", Describe(databases.Datasources));
 
-            TestHost.Start(seeded: false).AddDatabase(231, "Leads", null);
+            TestHost.Start(seeded: false);
+            var cache = ServiceLocator.Current.GetInstance<ICacheHelper>();
+            cache.Insert("forms_MAI_Integration_Databases_Marketo", provider.GetDatabases(), 10, null);
             Assert.Empty(new MASystemDatabases().Datasources);
         }
 

@@ -122,7 +122,7 @@ namespace Episerver.Marketing.Automation.Forms.Implementation.Mappings
                     }
                     
                     // With no databases an empty sequence is returned and nothing is cached.
-                    if (databases.Count() == 0)
+                    if (databases == null || databases.Count() == 0)
                     {
                         return datasources;
                     }
@@ -159,7 +159,7 @@ namespace Episerver.Marketing.Automation.Forms.Implementation.Mappings
                                         _cache.Insert(cacheKeyLists, lists, cacheDuration, null);
                                     }
                                 }
-                                foreach (var l in lists)
+                                foreach (var l in lists ?? Enumerable.Empty<IDataList>())
                                 {
                                     // A list belongs to a database when its parent name matches
                                     // the database name, ignoring case. For example, list 2 under
@@ -355,7 +355,7 @@ namespace Episerver.Marketing.Automation.Forms.Implementation.Mappings
                             _cache.Insert(cacheKeyDataColumns, fields, cacheDuration, null);
                         }
                     }
-                    if (fields.Count() > 0)
+                    if (fields != null && fields.Count() > 0)
                     {
                         foreach (string column in fields)
                         {
